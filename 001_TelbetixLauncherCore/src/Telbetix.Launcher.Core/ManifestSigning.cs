@@ -31,7 +31,7 @@ public static class ManifestSigning
             throw new InvalidDataException("The release uses an unsupported schema version.");
         if (expectedChannel is not null && manifest.Channel != expectedChannel)
             throw new InvalidDataException("The release belongs to the channel '" + manifest.Channel + "', not '" + expectedChannel + "'.");
-        var probe = SafePaths.Root(AppContext.BaseDirectory);
+        var probe = SafePaths.Root(AppContext.BaseDirectory); // any folder tells whether a path stays inside it
         foreach (var file in manifest.Files)
         {
             SafePaths.Inside(probe, file.Path);
