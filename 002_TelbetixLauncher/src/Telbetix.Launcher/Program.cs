@@ -61,7 +61,7 @@ try
             updates.ApplyUpdatesAndRestart(update.TargetFullRelease);
             break;
         default:
-            release = await patches.GetReleaseAsync(new Uri(feed, "release.json"), "test");
+            release = await patches.GetReleaseAsync(new Uri(feed, "release.json"), settings.Channel);
             var inspection = await patches.InspectAsync(settings.InstallDirectory, release, repair: command == "repair");
             if (command == "status")
             {
